@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ConnectAudit.Desktop;
+
+public partial class App : Application
+{
+}
