@@ -1,10 +1,10 @@
 /*
  * Normalizes directory names and share-relative paths, and renders one share's ACL rows as nested
- * HTML details elements. RenderAclTreeBranch takes rows grouped by path and builds a canonical
- * signature per folder with SemanticRowsSignature. It compares that signature with the parent's
+ * HTML details elements. RenderFileShareAclPathNode takes rows grouped by path and builds a canonical
+ * signature per folder with BuildFsAceFingerprint. It compares that signature with the parent's
  * and the root's to add folder flags, then marks single ACEs whose key is missing from the parent
- * or root set. It recurses into child paths found through StringParentPathForAclUi, so byPath keys
- * must already be in NormalizeStoragePathForUi form or parent and child lookups miss. Immutable
+ * or root set. It recurses into child paths found through BuildSharePathParent, so byPath keys
+ * must already be in NormalizeSharePath form or parent and child lookups miss. Immutable
  * records at the end carry directory users, groups and memberships.
  */
 using Microsoft.Data.Sqlite;
@@ -16,10 +16,10 @@ namespace ConnectAudit.Storage;
 public static partial class AdAuditRepository
 {
     /// <summary>Used when building the AD tab HTML.</summary>
-    internal static string HtmlEscape(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
+    internal static string Enc(string? s) => System.Net.WebUtility.HtmlEncode(s ?? "");
 
     /// <summary>Returns the value of the first <c>OU=</c> component of <paramref name="dn"/>, or an empty string.</summary>
-    internal static string DialDnToOuName(string? dn)
+    internal static string ExtractOuFromDistinguishedName(string? dn)
     {
         // A null, empty or whitespace-only DN yields an empty string.
         if (string.IsNullOrWhiteSpace(dn)) return "";
@@ -38,7 +38,7 @@ public static partial class AdAuditRepository
     /// <summary>
     /// Normalized identity: <c>CN=User,OU=…</c> → User, domain\sam → sam, lowercase.
     /// </summary>
-    internal static string NormalizeIdentityKey(string? principal)
+    internal static string NormalizePrincipalKey(string? principal)
     {
         // Null and whitespace-only input both become an empty key.
         var x = (principal ?? "").Trim();
@@ -65,7 +65,7 @@ public static partial class AdAuditRepository
     /// <summary>
     /// Use folder paths with forward slashes.
     /// </summary>
-    internal static string NormalizeStoragePathForUi(string? p)
+    internal static string NormalizeSharePath(string? p)
     {
         var s = (p ?? "").Trim();
         // Null, blank and "/" all map to the root "/", so the root always has a single spelling.
@@ -79,11 +79,11 @@ public static partial class AdAuditRepository
     }
 
     /// <summary>Segment-wise parent path.</summary>
-    internal static string? StringParentPathForAclUi(string? p)
+    internal static string? BuildSharePathParent(string? p)
     {
         // Input is normalized first, so raw paths may be passed; the root has no parent and
         // returns null, which turns off parent comparisons in the renderer.
-        var n = NormalizeStoragePathForUi(p);
+        var n = NormalizeSharePath(p);
         if (n == "/")
             return null;
         // "/a/b" gives "/a"; for "/a" the slash sits at index 0, so control falls through to the
@@ -97,7 +97,7 @@ public static partial class AdAuditRepository
     /// <summary>
     /// Canonical text for diffing ACLs (stable ordering).
     /// </summary>
-    internal static string SemanticRowsSignature(IReadOnlyList<(string path, string server, string principal, string accessType, string rights, int inherited)> rowsForPath)
+    internal static string BuildFsAceFingerprint(IReadOnlyList<(string path, string server, string principal, string accessType, string rights, int inherited)> rowsForPath)
     {
         // Path, server and the inherited flag are left out, and rows are sorted by principal,
         // access and rights, so two folders granting the same ACEs in any order get equal
@@ -140,7 +140,7 @@ public static partial class AdAuditRepository
     /// Example: server " FILES01 " and share "\HR/" give \\FILES01\HR; a blank share gives the
     /// server alone and a blank server a placeholder name.
     /// </summary>
-    internal static string FileServerShareUnc(string? server, string? shareName)
+    internal static string BuildShareUncPath(string? server, string? shareName)
     {
         var srv = (server ?? "").Trim();
         var shr = (shareName ?? "").Trim().Trim('\\').Trim('/');
@@ -155,12 +155,12 @@ public static partial class AdAuditRepository
     /// Example: \\FILES01\HR with "/a/b" gives \\FILES01\HR\a\b; the root path returns the share
     /// UNC unchanged.
     /// </summary>
-    internal static string NormalizedStoragePathToUncPath(string shareUnc, string normalizedPath)
+    internal static string BuildPathUnc(string shareUnc, string normalizedPath)
     {
         var unc = (shareUnc ?? "").Trim();
         if (string.IsNullOrWhiteSpace(unc))
             unc = @"\\(unknown-server)";
-        var p = NormalizeStoragePathForUi(normalizedPath);
+        var p = NormalizeSharePath(normalizedPath);
         if (p == "/")
             return unc;
         return unc + p.Replace('/', '\\');
@@ -168,7 +168,7 @@ public static partial class AdAuditRepository
 
     /// <param name="shareUnc">e.g. <c>\\FILES01\HR</c> — full UNC folder from ACL <c>Server</c> + share segment of <c>Path</c>.</param>
     /// <param name="flaggedListId">DOM id for the root-share flag breakdown popover.</param>
-    internal static void RenderAclTreeBranch(
+    internal static void RenderFileShareAclPathNode(
         StringWriter writer,
         string path,
         Dictionary<string, List<(string path, string server, string principal, string accessType, string rights, int inherited)>> byPath,
@@ -184,22 +184,22 @@ public static partial class AdAuditRepository
         // are visited only from here.
         if (!byPath.TryGetValue(path, out var rowsHere))
             return;
-        var sig = SemanticRowsSignature(rowsHere);
-        var parentPath = StringParentPathForAclUi(path);
+        var sig = BuildFsAceFingerprint(rowsHere);
+        var parentPath = BuildSharePathParent(path);
         // Stays false at the root and whenever the parent path has no rows of its own.
         var diffParent = false;
         if (parentPath != null && byPath.TryGetValue(parentPath, out var rowsParent))
-            diffParent = sig != SemanticRowsSignature(rowsParent);
+            diffParent = sig != BuildFsAceFingerprint(rowsParent);
         // rootSig is supplied by the caller; the root itself is never marked as differing from it.
         var diffRootFromHere = path != "/" && sig != rootSig;
         // Missing keys in either map mean not flagged and an empty element id.
         var isFlagged = flaggedByPath.TryGetValue(path, out var flagRaw) && flagRaw;
         var pathNodeId = pathNodeIds.TryGetValue(path, out var nidRaw) ? nidRaw : "";
-        var pathFullPath = NormalizedStoragePathToUncPath(shareUnc, path);
+        var pathFullPath = BuildPathUnc(shareUnc, path);
 
         // depth feeds a CSS variable for indentation; only the root gets fs-root and starts open.
         writer.Write(
-            $"<details id=\"{HtmlEscape(pathNodeId)}\" data-path=\"{HtmlEscape(path)}\" data-full-path=\"{HtmlEscape(pathFullPath)}\" class=\"box fs-path{(depth == 0 ? " fs-root" : "")}{(isFlagged ? " fs-flagged" : "")}\" style=\"--fs-depth:{depth}\"");
+            $"<details id=\"{Enc(pathNodeId)}\" data-path=\"{Enc(path)}\" data-full-path=\"{Enc(pathFullPath)}\" class=\"box fs-path{(depth == 0 ? " fs-root" : "")}{(isFlagged ? " fs-flagged" : "")}\" style=\"--fs-depth:{depth}\"");
         if (depth == 0)
             writer.Write(" open");
         writer.Write(">");
@@ -207,13 +207,13 @@ public static partial class AdAuditRepository
         if (depth == 0)
             writer.Write($"<span class=\"pill\">Share root ACL</span> <span class=\"pill\">{rowsHere.Count} ACE row(s)</span>");
         else
-            writer.Write($"<code>{HtmlEscape(pathFullPath)}</code> <span class=\"pill\">{rowsHere.Count} ACE row(s)</span>");
+            writer.Write($"<code>{Enc(pathFullPath)}</code> <span class=\"pill\">{rowsHere.Count} ACE row(s)</span>");
 
         // The button and the hidden list below are tied by flaggedListId; every level receives it,
         // but only the root writes either.
         if (depth == 0 && flaggedSubfolders.Count > 0)
         {
-            writer.Write($" <button type=\"button\" class=\"fs-root-flag-btn\" data-flag-list=\"{HtmlEscape(flaggedListId)}\">{flaggedSubfolders.Count} flagged subfolder(s)</button>");
+            writer.Write($" <button type=\"button\" class=\"fs-root-flag-btn\" data-flag-list=\"{Enc(flaggedListId)}\">{flaggedSubfolders.Count} flagged subfolder(s)</button>");
         }
         if (diffParent)
             writer.Write(" <span class=\"flag flag-warn\" title=\"ACL differs from parent folder\">!= parent</span>");
@@ -225,13 +225,13 @@ public static partial class AdAuditRepository
         {
             // The list starts hidden and is sorted by absPath; each entry's button names the node
             // id to jump to.
-            writer.WriteLine($"<div id=\"{HtmlEscape(flaggedListId)}\" class=\"fs-root-flag-list hide\">");
+            writer.WriteLine($"<div id=\"{Enc(flaggedListId)}\" class=\"fs-root-flag-list hide\">");
             writer.WriteLine("<div class=\"muted\">Flagged subfolders in this share:</div>");
             writer.WriteLine("<ul>");
             foreach (var (absPath, label, nodeId) in flaggedSubfolders.OrderBy(x => x.absPath, StringComparer.OrdinalIgnoreCase))
             {
                 writer.WriteLine(
-                    $"<li><button type=\"button\" class=\"fs-root-flag-link\" data-target-node=\"{HtmlEscape(nodeId)}\">{HtmlEscape(label)}</button></li>");
+                    $"<li><button type=\"button\" class=\"fs-root-flag-link\" data-target-node=\"{Enc(nodeId)}\">{Enc(label)}</button></li>");
             }
             writer.WriteLine("</ul></div>");
         }
@@ -266,14 +266,14 @@ public static partial class AdAuditRepository
             var rowDiffRoot = path != "/" && rootSigs.Count > 0 && !rootSigs.Contains(cellKey);
             var rowDiffAny = rowDiffParent || rowDiffRoot;
             writer.WriteLine(
-                $"<tr class=\"fs-ace-row{(rowDiffAny ? " fs-ace-diff" : "")}\" data-built-in=\"{isBuiltIn}\" data-flagged=\"{(isFlagged ? "1" : "0")}\" data-row-diff=\"{(rowDiffAny ? "1" : "0")}\"><td>{HtmlEscape(r.principal)}</td><td>{HtmlEscape(r.accessType)}</td><td>{HtmlEscape(r.rights)}</td><td>{(r.inherited == 1 ? "Yes" : "No")}</td><td>{HtmlEscape(r.path)}</td></tr>");
+                $"<tr class=\"fs-ace-row{(rowDiffAny ? " fs-ace-diff" : "")}\" data-built-in=\"{isBuiltIn}\" data-flagged=\"{(isFlagged ? "1" : "0")}\" data-row-diff=\"{(rowDiffAny ? "1" : "0")}\"><td>{Enc(r.principal)}</td><td>{Enc(r.accessType)}</td><td>{Enc(r.rights)}</td><td>{(r.inherited == 1 ? "Yes" : "No")}</td><td>{Enc(r.path)}</td></tr>");
         }
         writer.WriteLine("</tbody></table>");
         // Children are keys whose parent is this path, in case-insensitive order; each recursion
         // adds one to depth.
-        foreach (var childPath in byPath.Keys.Where(p => StringParentPathForAclUi(p) == path).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList())
+        foreach (var childPath in byPath.Keys.Where(p => BuildSharePathParent(p) == path).OrderBy(p => p, StringComparer.OrdinalIgnoreCase).ToList())
         {
-            RenderAclTreeBranch(
+            RenderFileShareAclPathNode(
                 writer,
                 childPath,
                 byPath,
@@ -318,10 +318,4 @@ public static partial class AdAuditRepository
         string? DisplayName,
         string GroupCategory,
         string GroupScope);
-
-    public sealed partial record AdGroupMemberInsert(
-        string GroupDistinguishedName,
-        string MemberType,
-        string MemberDistinguishedName,
-        string? MemberSamAccountName);
 }
