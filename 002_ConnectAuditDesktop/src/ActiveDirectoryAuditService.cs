@@ -481,12 +481,12 @@ internal static class ActiveDirectoryAuditService
                     }
 
                     rows.Add(new AdAuditRepository.AdOuGpoLinkInsert(
-                        OrganizationalUnitDistinguishedName: ouDn,
-                        OrganizationalUnitName: leafOu,
+                        OuDistinguishedName: ouDn,
+                        OuName: leafOu,
                         GpoDistinguishedName: entry.GpoDn,
                         GpoDisplayName: gpoName,
                         LinkOrder: order,
-                        IsLinkEnabled: entry.IsEnabled));
+                        IsEnforced: entry.IsEnforced));
                 }
             }
             catch
@@ -498,7 +498,7 @@ internal static class ActiveDirectoryAuditService
         return rows;
     }
 
-    private static IEnumerable<(string GpoDn, bool IsEnabled)> ParseGpLinkEntries(string gpLink)
+    private static IEnumerable<(string GpoDn, bool IsEnabled, bool IsEnforced)> ParseGpLinkEntries(string gpLink)
     {
         var index = 0;
         while (index < gpLink.Length)
@@ -539,11 +539,12 @@ internal static class ActiveDirectoryAuditService
             }
 
             var flags = 0;
-            // Unparsable flags leave 0, which reads as enabled. Only bit 1 is tested, so flags of
-            // 2 still count as enabled.
+            // Unparsable flags leave 0, which reads as enabled and not enforced. Bit 1 marks a
+            // disabled link and bit 2 an enforced one, so flags of 2 count as enabled and enforced.
             int.TryParse(flagsPart, out flags);
             var isEnabled = (flags & 1) == 0;
-            yield return (gpoDn, isEnabled);
+            var isEnforced = (flags & 2) != 0;
+            yield return (gpoDn, isEnabled, isEnforced);
         }
     }
 
@@ -833,7 +834,7 @@ internal static class ActiveDirectoryAuditService
                 }
 
                 var localPath = AsString(share["Path"]);
-                var pathOwnerInput = new AdAuditRepository.AdFileShareInsert(server, name, localPath, ErrorMessage: null);
+                var pathOwnerInput = new AdAuditRepository.AdFileShareInsert(server, name, localPath, CaptureError: null);
                 // The share row is inserted first because its returned id is stored on every ACL
                 // row for this share.
                 var pathOwnerId = AdAuditRepository.InsertFileShare(databasePath, runId, pathOwnerInput);
@@ -973,7 +974,7 @@ internal static class ActiveDirectoryAuditService
                 fileShareId,
                 pathType,
                 relPath,
-                Identity: "(acl capture error)",
+                Principal: "(acl capture error)",
                 AccessType: "Error",
                 Rights: ex.Message,
                 IsInherited: false));

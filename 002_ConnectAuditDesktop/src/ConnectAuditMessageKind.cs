@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
 using System.Windows;
-using ConnectAudit.Desktop.Cryptography;
 using ConnectAudit.Storage;
 
 namespace ConnectAudit.Desktop;

@@ -416,6 +416,56 @@ public partial class MainWindow : Window
         => DiscoverButton.IsEnabled = HasSavedCredentials();
 
     /// <summary>
+    /// Both audit buttons need saved credentials and at least one scannable row in the library
+    /// grid; red skipped-site rows alone leave them off.
+    /// </summary>
+    private void UpdateAuditButtonsEnabled()
+    {
+        var canScan = HasSavedCredentials() && _libraryRows.Any(r => r.IsScannable);
+        AuditAllButton.IsEnabled = canScan;
+        AuditSelectedButton.IsEnabled = canScan;
+    }
+
+    /// <summary>
+    /// Scan OUs follows AD availability; the two audit buttons also need rows in the OU grid.
+    /// </summary>
+    private void UpdateAdAuditButtonsEnabled()
+    {
+        ScanOusButton.IsEnabled = _adCapability.IsAvailable;
+        var canAudit = _adCapability.IsAvailable && _ouRows.Count > 0;
+        RunAdAuditAllButton.IsEnabled = canAudit;
+        RunAdAuditSelectedButton.IsEnabled = canAudit;
+    }
+
+    /// <summary>
+    /// SharePoint counterpart of ApplyActiveDirectoryCapabilityUi for the Report tab. SharePoint is
+    /// available when saved credentials exist or the database already holds an audit run. Unlike
+    /// the AD checkbox it is only unticked when unavailable, never re-ticked, so a tick the user
+    /// cleared stays cleared and an AD-only export remains possible. With credentials but no run,
+    /// the box stays enabled and the export's own "No SharePoint audit runs yet" message explains.
+    /// </summary>
+    private void ApplySharePointReportAvailabilityUi()
+    {
+        bool hasRun;
+        try
+        {
+            hasRun = AuditRepository.GetLatestAuditRunId(_databasePath) is not null;
+        }
+        catch
+        {
+            // An unreadable database counts as holding no run; the export reports its own error.
+            hasRun = false;
+        }
+
+        var available = HasSavedCredentials() || hasRun;
+        ReportIncludeSharePointCheckBox.IsEnabled = available;
+        if (!available)
+        {
+            ReportIncludeSharePointCheckBox.IsChecked = false;
+        }
+    }
+
+    /// <summary>
     /// Opened from Settings, it shows the Back bar and reloads the fields from disk, which discards
     /// unsaved edits. On first run the bar stays hidden and the fields keep what the Loaded handler
     /// set.
