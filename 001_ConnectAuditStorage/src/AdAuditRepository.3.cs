@@ -1696,11 +1696,14 @@ ORDER BY ServerName, PrinterName;";
             }
 
             var topVisible = false;
-            share.querySelectorAll(':scope > .body > details.fs-path').forEach(function(pathNode){
+            var pathNodes = share.querySelectorAll(':scope > .body > details.fs-path');
+            pathNodes.forEach(function(pathNode){
                 if(updatePath(pathNode)) topVisible = true;
             });
 
-            var hasVisiblePath = topVisible;
+            // A share with no ACL rows has no path nodes; it stays visible with its capture error
+            // and note unless only flagged paths are asked for.
+            var hasVisiblePath = topVisible || (pathNodes.length === 0 && !flaggedOnly);
             var textMatch = !q || hay.indexOf(q) !== -1;
             share.classList.toggle('hide', !(hasVisiblePath && textMatch));
         });

@@ -67,15 +67,15 @@ public static partial class AdAuditRepository
     /// </summary>
     internal static string NormalizeSharePath(string? p)
     {
-        var s = (p ?? "").Trim();
+        // Backslashes become slashes first, so "\a" and "//a" are handled alike below.
+        var s = (p ?? "").Trim().Replace('\\', '/');
         // Null, blank and "/" all map to the root "/", so the root always has a single spelling.
         if (string.IsNullOrEmpty(s) || s == "/")
             return "/";
         // Guarantees exactly one leading slash: "HR/a" becomes "/HR/a" and "//a" becomes "/a".
-        if (!s.StartsWith('/'))
-            s = "/" + s.TrimStart('/');
-        // Backslashes become slashes and trailing slashes drop: "/a\b\" gives "/a/b".
-        return s.Replace('\\', '/').TrimEnd('/');
+        s = "/" + s.TrimStart('/');
+        // Trailing slashes drop: "/a/b/" gives "/a/b".
+        return s.TrimEnd('/');
     }
 
     /// <summary>Segment-wise parent path.</summary>

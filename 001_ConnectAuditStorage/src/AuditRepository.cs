@@ -561,6 +561,8 @@ ORDER BY SiteName, LibraryName, ItemPath, Principal;
                     .ThenBy(r => K(r.PermissionKind), StringComparer.OrdinalIgnoreCase)
                     .ThenBy(r => K(r.LinkType), StringComparer.OrdinalIgnoreCase)
                     .ThenBy(r => K(r.LinkScope), StringComparer.OrdinalIgnoreCase)
+                    .ThenBy(r => K(r.Roles), StringComparer.OrdinalIgnoreCase)
+                    .ThenBy(r => K(r.Detail), StringComparer.OrdinalIgnoreCase)
                     .Select(r => $"{K(r.Principal)}\t{K(r.Roles)}\t{K(r.PermissionKind)}\t{K(r.LinkType)}\t{K(r.LinkScope)}\t{K(r.Detail)}"));
         }
 

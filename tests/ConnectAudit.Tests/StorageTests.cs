@@ -84,6 +84,8 @@ public sealed class StorageTests
             new AdFileShareAclInsert(shareId, "ShareRoot", "/", "CORP\\Sales Team", "Allow", "ReadAndExecute", false),
             new AdFileShareAclInsert(shareId, "Subfolder", "/Payroll", "CORP\\alee", "Allow", "FullControl", false),
         });
+        // A share whose ACL could not be captured has no rows, alone on its server.
+        InsertFileShare(db, runId, new AdFileShareInsert("FILES02", "Archive", "E:\\Archive", "Access is denied."));
         InsertPrinters(db, runId, new[] { new AdPrinterInsert("PRINT01", "Floor2-Laser", "Floor2", "HP Universal", "IP_10", "Idle", "Floor 2", null!) });
         CompleteRun(db, runId, "Completed");
         // A later run that never completed is not the latest completed one.
@@ -97,6 +99,34 @@ public sealed class StorageTests
         }
 
         Assert.DoesNotContain("Drive Maps (enforced)", html);
+
+        // The Shares filter runs once on page load; with nothing set, no share or server is hidden,
+        // so the capture error and its 'no ACL rows' note stay in view.
+        File.WriteAllText(tmp.File("ad.html"), html);
+        var dom = DumpDomInHeadlessBrowser(tmp.File("ad.html"), tmp.File("profile"));
+        Assert.Contains("Access is denied.", dom);
+        Assert.DoesNotContain("fs-share hide", dom);
+        Assert.DoesNotContain("fs-server hide", dom);
+    }
+
+    /// <summary>
+    /// The page's DOM after its scripts ran, from headless Chromium (installed by .ci/run).
+    /// </summary>
+    private static string DumpDomInHeadlessBrowser(string htmlFile, string profileFolder)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("chromium") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { "--headless", "--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking",
+                     "--disable-component-update", "--disable-sync", "--user-data-dir=" + profileFolder, "--dump-dom", new Uri(htmlFile).AbsoluteUri })
+        {
+            start.ArgumentList.Add(arg);
+        }
+
+        using var browser = System.Diagnostics.Process.Start(start)!;
+        var stderr = browser.StandardError.ReadToEndAsync();
+        var dom = browser.StandardOutput.ReadToEnd();
+        browser.WaitForExit();
+        Assert.True(dom.Length > 0, stderr.Result);
+        return dom;
     }
 
     [Fact]
