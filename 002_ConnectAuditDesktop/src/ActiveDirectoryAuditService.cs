@@ -171,7 +171,8 @@ internal static class ActiveDirectoryAuditService
                 // Counts every returned row, including rows later skipped, so progress reflects
                 // LDAP reading rather than users kept. A progress message goes out every 400 rows.
                 var ldapRows = 0;
-                foreach (SearchResult row in searcher.FindAll())
+                using var userResults = searcher.FindAll();
+                foreach (SearchResult row in userResults)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     ldapRows++;
@@ -245,7 +246,8 @@ internal static class ActiveDirectoryAuditService
                 {
                     // Each group is bound on its own. Any read error skips that group and all its
                     // member rows without failing the run.
-                    using var gEntry = new DirectoryEntry($"LDAP://{groupDn}");
+                    // A '/' in a DN separates path parts in an LDAP path, so it is escaped.
+                    using var gEntry = new DirectoryEntry($"LDAP://{groupDn.Replace("/", "\\/")}");
                     var name = AsString(gEntry.Properties["name"]?.Value);
                     var sam = AsString(gEntry.Properties["sAMAccountName"]?.Value);
                     var groupType = AsLong(gEntry.Properties["groupType"]?.Value);
@@ -255,7 +257,7 @@ internal static class ActiveDirectoryAuditService
                     groups.Add(new AdAuditRepository.AdGroupInsert(groupDn, sam, name, category, scope));
                     // Members come from the bound group entry, so this lists all members, not only
                     // users inside the audit scope.
-                    foreach (var member in gEntry.Properties["member"])
+                    foreach (var member in ReadAllGroupMembers(gEntry))
                     {
                         var memberDn = AsString(member);
                         if (string.IsNullOrWhiteSpace(memberDn))
@@ -369,7 +371,8 @@ internal static class ActiveDirectoryAuditService
             searcher.PropertiesToLoad.Add("distinguishedName");
             searcher.PropertiesToLoad.Add("name");
 
-            foreach (SearchResult result in searcher.FindAll())
+            using var ouResults = searcher.FindAll();
+            foreach (SearchResult result in ouResults)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var dn = GetProperty(result, "distinguishedName");
@@ -458,7 +461,7 @@ internal static class ActiveDirectoryAuditService
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                using var ouEntry = new DirectoryEntry($"LDAP://{ouDn}");
+                using var ouEntry = new DirectoryEntry($"LDAP://{ouDn.Replace("/", "\\/")}");
                 var gpLink = AsString(ouEntry.Properties["gPLink"]?.Value);
                 // OUs with no gPLink value produce no rows.
                 if (string.IsNullOrWhiteSpace(gpLink))
@@ -762,7 +765,7 @@ internal static class ActiveDirectoryAuditService
 
     /// <summary>
     /// This is an iterator, so the LDAP search runs only when the caller starts enumerating. The
-    /// entry and searcher are disposed when enumeration ends or the caller stops early, for example
+    /// entry, searcher and results are disposed when enumeration ends or the caller stops early, for example
     /// on cancellation.
     /// </summary>
     private static IEnumerable<string> EnumerateServerComputers(string domainNc)
@@ -778,7 +781,8 @@ internal static class ActiveDirectoryAuditService
         searcher.PropertiesToLoad.Add("userAccountControl");
 
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (SearchResult result in searcher.FindAll())
+        using var results = searcher.FindAll();
+        foreach (SearchResult result in results)
         {
             var uac = GetIntProperty(result, "userAccountControl");
             // Computers with bit 0x0002 set in userAccountControl are skipped. This is the same
@@ -1090,6 +1094,41 @@ internal static class ActiveDirectoryAuditService
             {
                 yield return text;
             }
+        }
+    }
+
+    /// <summary>
+    /// Yields every value of a group's member attribute. One read returns at most the server's
+    /// per-attribute value limit (1500 by default), so the values are asked for a range at a time,
+    /// 'member;range=N-*'; the server names the range it sent, ending the last one with '*'.
+    /// </summary>
+    private static IEnumerable<object> ReadAllGroupMembers(DirectoryEntry group)
+    {
+        var start = 0;
+        while (true)
+        {
+            using var searcher = new DirectorySearcher(group, "(objectClass=*)", new[] { $"member;range={start}-*" }, SearchScope.Base);
+            var result = searcher.FindOne();
+            // A group with no members returns no member attribute at all.
+            var rangeName = result?.Properties.PropertyNames.Cast<string>()
+                .FirstOrDefault(n => n.StartsWith("member;range=", StringComparison.OrdinalIgnoreCase));
+            if (rangeName is null)
+            {
+                yield break;
+            }
+
+            var values = result!.Properties[rangeName];
+            foreach (var value in values)
+            {
+                yield return value;
+            }
+
+            if (rangeName.EndsWith("-*", StringComparison.Ordinal) || values.Count == 0)
+            {
+                yield break;
+            }
+
+            start += values.Count;
         }
     }
 

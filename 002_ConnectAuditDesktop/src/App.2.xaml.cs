@@ -94,10 +94,11 @@ internal static class SharePointDiscoveryService
                     repo.InsertSkippedSite(runId, site.Id, siteLabel, site.WebUrl, reason);
                     progress?.Report($"Skipped site (access denied): {siteLabel}");
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     skippedSites++;
-                    // Other errors store their message, cut to 280 characters.
+                    // Other errors store their message, cut to 280 characters. A cancel by the
+                    // user is not a skipped site: it reaches the Cancelled handler below.
                     var reason = TrimReason(ex.Message);
                     skippedDetails.Add(new SkippedSiteSummary(siteLabel, site.WebUrl, reason));
                     repo.InsertSkippedSite(runId, site.Id, siteLabel, site.WebUrl, reason);

@@ -412,16 +412,24 @@ public partial class MainWindow : Window
                && !string.IsNullOrWhiteSpace(settings.CertificateThumbprint);
     }
 
+    /// <summary>
+    /// Discover stays off while discovery or a permission scan runs; a busy bar is shown exactly
+    /// while its job runs, so a job that ends first cannot turn Discover on under the other.
+    /// </summary>
     private void UpdateDiscoverButtonEnabled()
-        => DiscoverButton.IsEnabled = HasSavedCredentials();
+        => DiscoverButton.IsEnabled = HasSavedCredentials()
+                                      && DiscoverBusyBar.Visibility != Visibility.Visible
+                                      && AuditBusyBar.Visibility != Visibility.Visible;
 
     /// <summary>
     /// Both audit buttons need saved credentials and at least one scannable row in the library
-    /// grid; red skipped-site rows alone leave them off.
+    /// grid; red skipped-site rows alone leave them off. They also stay off while a permission
+    /// scan runs, even when a discovery ends during it.
     /// </summary>
     private void UpdateAuditButtonsEnabled()
     {
-        var canScan = HasSavedCredentials() && _libraryRows.Any(r => r.IsScannable);
+        var canScan = HasSavedCredentials() && _libraryRows.Any(r => r.IsScannable)
+                      && AuditBusyBar.Visibility != Visibility.Visible;
         AuditAllButton.IsEnabled = canScan;
         AuditSelectedButton.IsEnabled = canScan;
     }

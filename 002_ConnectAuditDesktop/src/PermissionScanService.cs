@@ -134,12 +134,13 @@ internal static class PermissionScanService
                         catch (GraphApiException gex) when (gex.IsAccessDenied)
                         {
                             // Access denied on one folder is recorded as a skipped row and any
-                            // other failure as an error row; both add to errors.
+                            // other failure but the user's cancel as an error row; both add to
+                            // errors.
                             errors++;
                             Add(lib.SiteName, lib.SiteWebUrl, libName, folder.RelativePath, "", "skipped", "[Access denied]",
                                 gex.Message, "", "", siteKind);
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                         {
                             errors++;
                             Add(lib.SiteName, lib.SiteWebUrl, libName, folder.RelativePath, "", "error", "[Graph error]",
@@ -160,7 +161,7 @@ internal static class PermissionScanService
                     errors++;
                     Add(lib.SiteName, lib.SiteWebUrl, libName, "/", "", "skipped", "[Access denied]", gex.Message, "", "", siteKind);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
                     errors++;
                     Add(lib.SiteName, lib.SiteWebUrl, libName, "/", "", "error", "[Graph error]", ex.Message, "", "", siteKind);

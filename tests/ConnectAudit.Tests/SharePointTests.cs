@@ -52,6 +52,14 @@ public sealed class SharePointTests
         var legal = Assert.Single(rows, r => !r.IsScannable);
         Assert.Equal(("Legal", "Access denied listing libraries for this site."), (legal.SiteName, legal.StatusMessage));
         Assert.DoesNotContain(rows, r => r.SiteName == "CSP storage");
+
+        // A cancel while the last site's libraries are listed ends the run as Cancelled, not as
+        // a completed run with that site skipped.
+        var cancelledDb = tmp.File("cancelled.db");
+        using var cts = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SharePointDiscoveryService.RunAsync(
+            cancelledDb, graph, new CancelOn(cts, s => s.EndsWith(": Legal", StringComparison.Ordinal)), cts.Token));
+        Assert.Null(new DiscoveryRepository(cancelledDb).GetLatestSuccessfulDiscoveryRunId());
     }
 
     [Fact]
@@ -82,6 +90,27 @@ public sealed class SharePointTests
         var html = AuditRepository.BuildSharePointHtml(db, runId);
         Assert.Contains("/Finance/Reports", html);
         Assert.Contains("≠ parent", html);
+
+        // A cancel while the last library is read is thrown to the caller and closes the run as
+        // cancelled; it is not stored as a Graph error.
+        using var cts = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PermissionScanService.RunAsync(
+            db, graph, libraries, new CancelOn(cts, s => s.StartsWith("Library (3/3)", StringComparison.Ordinal)), cts.Token));
+        var cancelledRunId = AuditRepository.GetLatestAuditRunId(db);
+        Assert.NotEqual(runId, cancelledRunId);
+        Assert.DoesNotContain(ReadFacts(db, cancelledRunId!.Value), f => f.Principal == "[Graph error]");
+    }
+
+    /// <summary>Cancels the token, on the reporting thread, when a progress message matches.</summary>
+    private sealed class CancelOn(CancellationTokenSource cts, Func<string, bool> match) : IProgress<string>
+    {
+        public void Report(string value)
+        {
+            if (match(value))
+            {
+                cts.Cancel();
+            }
+        }
     }
 
     private static GraphAppClient NewClient()
