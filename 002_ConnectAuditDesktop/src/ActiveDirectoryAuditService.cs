@@ -765,8 +765,8 @@ internal static class ActiveDirectoryAuditService
 
     /// <summary>
     /// This is an iterator, so the LDAP search runs only when the caller starts enumerating. The
-    /// entry, searcher and results are disposed when enumeration ends or the caller stops early, for example
-    /// on cancellation.
+    /// entry, searcher and results are disposed when enumeration ends or the caller stops early,
+    /// for example on cancellation.
     /// </summary>
     private static IEnumerable<string> EnumerateServerComputers(string domainNc)
     {
