@@ -648,7 +648,7 @@ internal static class ActiveDirectoryAuditService
                     // A rule qualifies when its ObjectType is ApplyGroupPolicyGuid, when its
                     // rights include any read or list bit, or when they include GenericAll or
                     // WriteDacl.
-                    var copiesGpo = rule.ObjectType == ApplyGroupPolicyGuid;
+                    var appliesGpo = rule.ObjectType == ApplyGroupPolicyGuid;
                     var hasRead = (rights & ActiveDirectoryRights.GenericRead) != 0 ||
                         (rights & ActiveDirectoryRights.ReadControl) != 0 ||
                         (rights & ActiveDirectoryRights.ReadProperty) != 0 ||
@@ -657,7 +657,7 @@ internal static class ActiveDirectoryAuditService
                     var hasControl = (rights & ActiveDirectoryRights.GenericAll) != 0 ||
                         (rights & ActiveDirectoryRights.WriteDacl) != 0;
 
-                    if (!copiesGpo && !hasRead && !hasControl)
+                    if (!appliesGpo && !hasRead && !hasControl)
                     {
                         continue;
                     }
@@ -817,7 +817,7 @@ internal static class ActiveDirectoryAuditService
         // Any exception is recorded as one '(scan error)' share row and does not propagate,
         // including cancellation raised inside this loop. The caller's next cancellation check
         // then stops the run.
-        var shareParentCount = 0;
+        var shareCount = 0;
         try
         {
             var scope = new ManagementScope($@"\\{server}\root\cimv2");
@@ -838,16 +838,16 @@ internal static class ActiveDirectoryAuditService
                 }
 
                 var localPath = AsString(share["Path"]);
-                var pathOwnerInput = new AdAuditRepository.AdFileShareInsert(server, name, localPath, CaptureError: null);
+                var shareRow = new AdAuditRepository.AdFileShareInsert(server, name, localPath, CaptureError: null);
                 // The share row is inserted first because its returned id is stored on every ACL
                 // row for this share.
-                var pathOwnerId = AdAuditRepository.InsertFileShare(databasePath, runId, pathOwnerInput);
+                var shareId = AdAuditRepository.InsertFileShare(databasePath, runId, shareRow);
 
-                var childAcls = CollectAclRows(server, name, pathOwnerId, cancellationToken, scanOptions);
+                var aclRows = CollectAclRows(server, name, shareId, cancellationToken, scanOptions);
                 // ACL rows are written per share, so the rows of shares finished before an error
                 // stay stored.
-                AdAuditRepository.InsertFileShareAcls(databasePath, runId, childAcls);
-                shareParentCount++;
+                AdAuditRepository.InsertFileShareAcls(databasePath, runId, aclRows);
+                shareCount++;
             }
         }
         catch (Exception ex)
@@ -860,7 +860,7 @@ internal static class ActiveDirectoryAuditService
                 new AdAuditRepository.AdFileShareInsert(server, "(scan error)", null, ex.Message));
         }
 
-        return shareParentCount;
+        return shareCount;
     }
 
     /// <summary>

@@ -488,38 +488,38 @@ internal sealed class GraphAppClient : IDisposable
     }
 
     /// <summary>Identity set from grantedToV2 or an item of grantedToIdentitiesV2 / grantedToIdentities.</summary>
-    private static (string Principal, string Detail)? ParseIdentitySetV2(JsonElement g2)
+    private static (string Principal, string Detail)? ParseIdentitySetV2(JsonElement identitySet)
     {
         // The first matching key wins in this order, so an identity set with both user and group
         // is reported as the user.
-        if (TryUserFromIdentitySet(g2) is { } user)
+        if (TryUserFromIdentitySet(identitySet) is { } user)
             return user;
-        if (TryFormatIdentity(g2, "group", PermissionIdentityKind.Microsoft365Group) is { } group)
+        if (TryFormatIdentity(identitySet, "group", PermissionIdentityKind.Microsoft365Group) is { } group)
             return group;
-        if (TryFormatIdentity(g2, "siteUser", PermissionIdentityKind.SharePointUser) is { } siteUser)
+        if (TryFormatIdentity(identitySet, "siteUser", PermissionIdentityKind.SharePointUser) is { } siteUser)
             return siteUser;
-        if (TryFormatIdentity(g2, "siteGroup", PermissionIdentityKind.SharePointSiteGroup) is { } siteGroup)
+        if (TryFormatIdentity(identitySet, "siteGroup", PermissionIdentityKind.SharePointSiteGroup) is { } siteGroup)
             return siteGroup;
-        if (TryFormatIdentity(g2, "application", PermissionIdentityKind.Application) is { } app)
+        if (TryFormatIdentity(identitySet, "application", PermissionIdentityKind.Application) is { } app)
             return app;
         return null;
     }
 
     /// <summary>Item contains grantedTo (single object, often Graph v1.0).</summary>
-    private static (string Principal, string Detail)? ParseLegacyIdentitySet(JsonElement g)
+    private static (string Principal, string Detail)? ParseLegacyIdentitySet(JsonElement identitySet)
     {
         // The grantedTo shape is read only for user and group; siteUser, siteGroup and application
         // entries here return null and fall through.
-        if (TryUserFromIdentitySet(g) is { } user)
+        if (TryUserFromIdentitySet(identitySet) is { } user)
             return user;
-        if (TryFormatIdentity(g, "group", PermissionIdentityKind.Microsoft365Group) is { } group)
+        if (TryFormatIdentity(identitySet, "group", PermissionIdentityKind.Microsoft365Group) is { } group)
             return group;
         return null;
     }
 
-    private static (string Principal, string Detail)? TryUserFromIdentitySet(JsonElement g2)
+    private static (string Principal, string Detail)? TryUserFromIdentitySet(JsonElement identitySet)
     {
-        if (!g2.TryGetProperty("user", out var user) || user.ValueKind != JsonValueKind.Object)
+        if (!identitySet.TryGetProperty("user", out var user) || user.ValueKind != JsonValueKind.Object)
             return null;
         // A user counts as a SharePoint user when its @odata.type mentions sharePointIdentity or
         // when it has a loginName; otherwise it is a directory user.
@@ -576,10 +576,10 @@ internal sealed class GraphAppClient : IDisposable
         if (kind == PermissionIdentityKind.Application)
         {
             var appTitle = display ?? id ?? "Unknown app";
-            var detailParts = new List<string>();
+            var appDetailParts = new List<string>();
             if (!string.IsNullOrEmpty(id))
-                detailParts.Add("App id: " + id);
-            return ($"{kindLabel}: {appTitle}", string.Join(" · ", detailParts));
+                appDetailParts.Add("App id: " + id);
+            return ($"{kindLabel}: {appTitle}", string.Join(" · ", appDetailParts));
         }
 
         // Each kind prefers a different sign-in field: login name for SharePoint identities, mail
@@ -608,18 +608,18 @@ internal sealed class GraphAppClient : IDisposable
             ? kindLabel + ": (no name)"
             : kindLabel + ": " + headline;
 
-        var detailParts2 = new List<string>();
+        var detailParts = new List<string>();
         // A detail is added only when its value does not already appear in the principal,
         // case-insensitively and as a substring. For a directory user with display "D", UPN "U",
         // mail "M" and id "I", the principal is "User: D (U)" and the detail is "Mail: M · Object
         // id: I".
-        AppendDetailIfNotRedundant("UPN", upn, ref principal, detailParts2);
-        AppendDetailIfNotRedundant("Mail", mail, ref principal, detailParts2);
-        AppendDetailIfNotRedundant("SharePoint login", loginName, ref principal, detailParts2);
+        AppendDetailIfNotRedundant("UPN", upn, ref principal, detailParts);
+        AppendDetailIfNotRedundant("Mail", mail, ref principal, detailParts);
+        AppendDetailIfNotRedundant("SharePoint login", loginName, ref principal, detailParts);
         if (!string.IsNullOrEmpty(id) && !PrincipalContainsFragment(principal, id))
-            detailParts2.Add("Object id: " + id);
+            detailParts.Add("Object id: " + id);
 
-        return (principal, string.Join(" · ", detailParts2));
+        return (principal, string.Join(" · ", detailParts));
     }
 
     private static (string Principal, string Detail) FormatInvitation(JsonElement inv)

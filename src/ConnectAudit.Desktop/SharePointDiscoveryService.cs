@@ -129,14 +129,14 @@ internal static class SharePointDiscoveryService
             var warning = AppendExclusionNote(BuildWarningSummary(skippedDetails, skippedSites), excludedContentStorage);
             // If any library was saved, the error is appended to the skip summary; otherwise the
             // error message alone becomes the warning.
-            var warning2 = libraryCount > 0
+            var failureWarning = libraryCount > 0
                 ? AppendWarning(warning, ex.Message)
                 : ex.Message;
             // Work already stored counts as partial success: 3 libraries saved before the site
             // list failed gives Completed and a returned result, while nothing recorded gives
             // Failed and the exception is rethrown.
             var status = libraryCount > 0 || skippedSites > 0 ? "Completed" : "Failed";
-            repo.CompleteDiscoveryRun(runId, status, siteCount, libraryCount, warning2);
+            repo.CompleteDiscoveryRun(runId, status, siteCount, libraryCount, failureWarning);
             if (libraryCount > 0 || skippedSites > 0)
             {
                 progress?.Report(BuildFinishedProgressMessage(siteCount, libraryCount, skippedSites, excludedContentStorage));
@@ -145,7 +145,7 @@ internal static class SharePointDiscoveryService
                     libraryCount,
                     skippedSites,
                     excludedContentStorage,
-                    warning2,
+                    failureWarning,
                     skippedDetails);
             }
 
