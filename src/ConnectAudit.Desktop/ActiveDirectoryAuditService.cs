@@ -541,10 +541,9 @@ internal static class ActiveDirectoryAuditService
                 continue;
             }
 
-            var flags = 0;
             // Unparsable flags leave 0, which reads as enabled and not enforced. Bit 1 marks a
             // disabled link and bit 2 an enforced one, so flags of 2 count as enabled and enforced.
-            int.TryParse(flagsPart, out flags);
+            int.TryParse(flagsPart, out var flags);
             var isEnabled = (flags & 1) == 0;
             var isEnforced = (flags & 2) != 0;
             yield return (gpoDn, isEnabled, isEnforced);

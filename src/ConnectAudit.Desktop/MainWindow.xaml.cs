@@ -10,7 +10,6 @@
  */
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Windows;

@@ -3,8 +3,6 @@
  * only the selection flag can change, and it raises PropertyChanged so bound controls follow it.
  */
 using System.ComponentModel;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace ConnectAudit.Desktop;
 

@@ -4,7 +4,6 @@
  * callers should read Password only after ShowDialog returns true.
  */
 using System.Windows;
-using System.Windows.Controls;
 
 namespace ConnectAudit.Desktop;
 

@@ -2,7 +2,6 @@
  * Turns DER certificate bytes into PEM text: the Base64 body is split into 64-character lines
  * between the BEGIN and END CERTIFICATE markers.
  */
-using System.Security.Cryptography;
 using System.Text;
 
 namespace ConnectAudit.Desktop;

@@ -2,8 +2,6 @@
  * Declares the result records of a library discovery pass: overall counts, an optional warning
  * summary and one reason per skipped site.
  */
-using ConnectAudit.Storage;
-
 namespace ConnectAudit.Desktop;
 
 internal sealed record SkippedSiteSummary(string? SiteName, string? SiteWebUrl, string Reason);

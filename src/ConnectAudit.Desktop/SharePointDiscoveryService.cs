@@ -8,14 +8,10 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using Azure.Core;
 using ConnectAudit.Storage;
-using Microsoft.Win32;
 
 namespace ConnectAudit.Desktop;
 

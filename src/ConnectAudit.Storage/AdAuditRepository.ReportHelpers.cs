@@ -7,10 +7,6 @@
  * must already be in NormalizeSharePath form or parent and child lookups miss. Immutable
  * records at the end carry directory users, groups and memberships.
  */
-using Microsoft.Data.Sqlite;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace ConnectAudit.Storage;
 
 public static partial class AdAuditRepository
